@@ -18,6 +18,8 @@ namespace SqlServerStub
         //creates installDir with its Data folder, the database in it on the instance, and the Uninstall entry
         public static void Install(string instance, string saPassword, string database, string displayName, string installDir, string dbVersion)
         {
+            // The tool joins InstallLocation and its file names without a separator.
+            installDir = installDir.EndsWith("/") ? installDir : installDir + "/";
             Directory.CreateDirectory(installDir + "Data");
             // On Windows Data and data are one folder; the tool uses both names.
             if (!Directory.Exists(installDir + "data"))
