@@ -72,9 +72,7 @@ namespace SOSDatabaseMigration.Tests
         {
             using (var m = new Machine())
             {
-                m.Serve();
-                m.Install("SOSHOME309", "SOSHOME2012", "7.1.0.19");
-                m.Open();
+                m.OpenOnTarget2012();
                 m.Load(m.File("SOSHOME2010.bak", "5.1.0.20"));
                 Assert.Equal("SOSHOME2010", m.Get<Label>("LVersion").Text);
                 Assert.True(m.Get<Button>("bMigrate").Enabled);
@@ -88,9 +86,7 @@ namespace SOSDatabaseMigration.Tests
         {
             using (var m = new Machine())
             {
-                m.Serve();
-                string dir = m.Install("SOSHOME309", "SOSHOME2012", "7.1.0.19");
-                m.Open();
+                string dir = m.OpenOnTarget2012();
                 m.Load(m.File("SOSHOME2011.mdf", "6.1.0.17"));
                 Assert.Equal("SOSHOME2011", m.Get<Label>("LVersion").Text);
                 Assert.True(m.Get<Button>("bMigrate").Enabled);
@@ -107,9 +103,7 @@ namespace SOSDatabaseMigration.Tests
         {
             using (var m = new Machine())
             {
-                m.Serve();
-                m.Install("SOSHOME309", "SOSHOME2012", "7.1.0.19");
-                m.Open();
+                m.OpenOnTarget2012();
                 m.Load(m.Root + "missing.bak");
                 Assert.Equal("The file path you typed or browsed to does not exist", m.Output.Trim());
                 Assert.False(m.Get<Button>("bMigrate").Enabled);
@@ -149,9 +143,7 @@ namespace SOSDatabaseMigration.Tests
         {
             using (var m = new Machine())
             {
-                m.Serve();
-                string dir = m.Install("SOSHOME309", "SOSHOME2012", "7.1.0.19");
-                m.Open();
+                string dir = m.OpenOnTarget2012();
                 m.Load(m.File("SOSHOME2011.mdf", "6.1.0.17"));
                 Assert.True(Directory.Exists(dir + "data/temp"));
                 // Closing the main form ends Application.Run, which raises the application's exit.
@@ -197,9 +189,7 @@ namespace SOSDatabaseMigration.Tests
         {
             using (var m = new Machine())
             {
-                m.Serve();
-                m.Install("SOSHOME309", "SOSHOME2012", "7.1.0.19");
-                m.Open();
+                m.OpenOnTarget2012();
                 m.Load(m.File("SOSHOME2012.bak", "7.1.0.19"));
                 m.Migrate();
                 AssertFinished(m);
@@ -214,9 +204,7 @@ namespace SOSDatabaseMigration.Tests
         {
             using (var m = new Machine())
             {
-                m.Serve();
-                m.Install("SOSHOME309", "SOSHOME2012", "7.1.0.19");
-                m.Open();
+                m.OpenOnTarget2012();
                 m.Load(m.File("SOSHOME2009.bak", "4.1.0.36"));
                 m.Migrate();
                 AssertFinished(m);

@@ -80,6 +80,15 @@ namespace SOSDatabaseMigration.Tests
             }
         }
 
+        //the form, with SOSHOME2012 installed on SOSHOME309 as the only target; returns its install folder
+        public string OpenOnTarget2012()
+        {
+            Serve();
+            string dir = Install("SOSHOME309", "SOSHOME2012", "7.1.0.19");
+            Open();
+            return dir;
+        }
+
         public Form1 Open()
         {
             Form = new Form1();

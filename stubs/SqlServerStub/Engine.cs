@@ -170,24 +170,16 @@ namespace SqlServerStub
             return db;
         }
 
+        //runs SQL on the catalog, the values given as @p0, @p1, ...
         private Result Master(string sql, params string[] values)
         {
-            var parameters = new Dictionary<string, string>();
-            for (int i = 0; i < values.Length; i++)
-            {
-                parameters["@p" + i] = values[i];
-            }
-            return Run(master, sql, parameters);
+            return Run(master, sql, Enumerable.Range(0, values.Length).ToDictionary(i => "@p" + i, i => values[i]));
         }
 
+        //runs SQL on the session's current database, the values given as @p0, @p1, ...
         private Result Current(Session session, string sql, params string[] values)
         {
-            var parameters = new Dictionary<string, string>();
-            for (int i = 0; i < values.Length; i++)
-            {
-                parameters["@p" + i] = values[i];
-            }
-            return Run(FindOrFail(session.Database)[1], sql, parameters);
+            return Run(FindOrFail(session.Database)[1], sql, Enumerable.Range(0, values.Length).ToDictionary(i => "@p" + i, i => values[i]));
         }
 
         private Result Use(Session session, Match m, Dictionary<string, string> parameters)
