@@ -147,10 +147,11 @@ namespace SqlServerStub
             return g.Value.Substring(g.Value.IndexOf('\'') + 1).TrimEnd('\'');
         }
 
-        //a path as the tool writes it, with Windows separators, made one this machine opens
-        private static string LocalPath(string path)
+        //a file path given as a quoted string or an @parameter, with the tool's Windows separators
+        //made ones this machine opens
+        private static string LocalPath(Group g, Dictionary<string, string> parameters)
         {
-            return path.Replace('\\', '/');
+            return (Value(g, parameters) ?? "").Replace('\\', '/');
         }
 
         //the catalog row of a database: its name as created, data file and log file; null when there is none
@@ -212,7 +213,7 @@ namespace SqlServerStub
         private Result Restore(Session session, Match m, Dictionary<string, string> parameters)
         {
             string name = m.Groups[1].Value;
-            string bak = LocalPath(Value(m.Groups[2], parameters) ?? "");
+            string bak = LocalPath(m.Groups[2], parameters);
             if (!File.Exists(bak))
             {
                 throw new SqlServerError(3201, 16, "Cannot open backup device '" + bak + "'. Operating system error 2(The system cannot find the file specified.).");
@@ -231,11 +232,11 @@ namespace SqlServerStub
                 }
                 if (file[1] == "ROWS")
                 {
-                    data = LocalPath(Value(move.Groups[2], parameters));
+                    data = LocalPath(move.Groups[2], parameters);
                 }
                 else
                 {
-                    log = LocalPath(Value(move.Groups[2], parameters));
+                    log = LocalPath(move.Groups[2], parameters);
                 }
             }
             if (data == null || log == null)
@@ -260,7 +261,7 @@ namespace SqlServerStub
         private Result Backup(Session session, Match m, Dictionary<string, string> parameters)
         {
             string[] db = FindOrFail(m.Groups[1].Value);
-            string bak = LocalPath(Value(m.Groups[2], parameters) ?? "");
+            string bak = LocalPath(m.Groups[2], parameters);
             if (!Directory.Exists(Path.GetDirectoryName(bak)))
             {
                 throw new SqlServerError(3201, 16, "Cannot open backup device '" + bak + "'. Operating system error 3(The system cannot find the path specified.).");
@@ -274,8 +275,8 @@ namespace SqlServerStub
         private Result Attach(Session session, Match m, Dictionary<string, string> parameters)
         {
             string name = Value(m.Groups[1], parameters);
-            string data = LocalPath(Value(m.Groups[2], parameters) ?? "");
-            string log = m.Groups[3].Success ? LocalPath(Value(m.Groups[3], parameters) ?? "") : null;
+            string data = LocalPath(m.Groups[2], parameters);
+            string log = m.Groups[3].Success ? LocalPath(m.Groups[3], parameters) : null;
             if (Find(name) != null)
             {
                 throw new SqlServerError(1801, 16, "Database '" + name + "' already exists. Choose a different database name.");
