@@ -161,7 +161,9 @@ namespace SOSDatabaseMigration
                         }
 
                         //adding in after db dropdown selected default
-                        rtbOut.Clear();
+                        // The workers clear the box on its own thread: under Mono a clear from another
+                        // thread races the box's painting and the paint throws.
+                        rtbOut.Invoke(new Action(rtbOut.Clear));
                         if (ddSOSDB.SelectedItem != null)
                         {
                             rtbOut.AppendText("Database you are trying to migrate to is: ", Color.Black, 12);
@@ -174,7 +176,7 @@ namespace SOSDatabaseMigration
                     }
                     catch (Exception ex)
                     {
-                        rtbOut.Clear();
+                        rtbOut.Invoke(new Action(rtbOut.Clear));
                         // Matches the NullReferenceException text from a missing registry key, so
                         // it is shown as no database rather than as an error.
                         if (ex.Message.Contains("Object reference not set to an instance of an object"))
@@ -245,7 +247,7 @@ namespace SOSDatabaseMigration
                     // replaces.
                     SqlConnection.ClearPool(sqlConn);
                     sqlConn.Open();
-                    rtbOut.Clear();
+                    rtbOut.Invoke(new Action(rtbOut.Clear));
                     //backup the current database before anything is changed
                     SqlCommand sqlCmd = new SqlCommand("backup database " + LDB.Text + " to disk = '" + SOSDataInfo[ddSOSDB.SelectedIndex, 2] + @"Data\temp" + LDB.Text + ".bak' with INIT", sqlConn);
                     // The safety copy goes to <install dir>Data\temp<name>.bak, e.g. SOSHOME2012
@@ -797,7 +799,7 @@ namespace SOSDatabaseMigration
         {
             // A new target needs sos20xx loaded under its own instance and directory. So when a
             // usable file is already chosen, the load runs again.
-            rtbOut.Clear();
+            rtbOut.Invoke(new Action(rtbOut.Clear));
             bMigrate.Enabled = false;
             if (ddSOSDB.SelectedItem != null)
             {
@@ -916,7 +918,7 @@ namespace SOSDatabaseMigration
                                 }
                                 catch (Exception ex2)
                                 {
-                                    rtbOut.Clear();
+                                    rtbOut.Invoke(new Action(rtbOut.Clear));
                                     rtbOut.AppendText("restore 22 failed error: " + ex + "\r\n", Color.Red, 10);
                                     rtbOut.AppendText("restore failed error: " + ex2 + "\r\n", Color.Red, 10);
                                     rtbOut.AppendText("You might be selecting a too new of Backup file for the current Database or this file is damaged?!?!\r\n", Color.Orange, 14);
@@ -928,7 +930,7 @@ namespace SOSDatabaseMigration
                             }
                             if (FlagRestore == true)
                             {
-                                rtbOut.Clear();
+                                rtbOut.Invoke(new Action(rtbOut.Clear));
                             }
                         }
                         else
@@ -965,7 +967,7 @@ namespace SOSDatabaseMigration
                                         // the single-file attach.
                                         if (ex.Message.Contains("This server supports version 612 and earlier"))
                                         {
-                                            rtbOut.Clear();
+                                            rtbOut.Invoke(new Action(rtbOut.Clear));
                                             rtbOut.AppendText("Current MDF file you selected is too new for the Database you have selected, please try a different file or Database." + "\r\n", Color.Red, 12);
                                             sqlConn.Close();
                                             bMigrate.Enabled = false;
@@ -995,7 +997,7 @@ namespace SOSDatabaseMigration
                             }
                             if (FlagRestore == true)
                             {
-                                rtbOut.Clear();
+                                rtbOut.Invoke(new Action(rtbOut.Clear));
                             }
                         }
                         if (FlagRestore == true)
@@ -1020,7 +1022,7 @@ namespace SOSDatabaseMigration
                             }
                             catch (Exception ex)
                             {
-                                rtbOut.Clear();
+                                rtbOut.Invoke(new Action(rtbOut.Clear));
                                 rtbOut.AppendText("Error accessing the BAK or MDF file's information: " + ex + "\r\n", Color.Red, 12);
                                 sqlConn.Close();
                                 bMigrate.Enabled = false;
@@ -1035,7 +1037,7 @@ namespace SOSDatabaseMigration
                 }
                 catch (Exception ex)
                 {
-                    rtbOut.Clear();
+                    rtbOut.Invoke(new Action(rtbOut.Clear));
                     bMigrate.Enabled = false;
                     rtbOut.AppendText("Error happened in the Restore Action Fucntion: " + ex + "\r\n", Color.Red, 12);
                     return;
@@ -1058,7 +1060,7 @@ namespace SOSDatabaseMigration
                     }
                     else
                     {
-                        rtbOut.Clear();
+                        rtbOut.Invoke(new Action(rtbOut.Clear));
                         bMigrate.Enabled = false;
                         rtbOut.AppendText("Sorry you can not Migrate a newer version of SOS MDF or BAK file with the current SOS database you have selected, Try different database or file to migrate with!\n\r", Color.Red, 12);
                     }
@@ -1068,14 +1070,14 @@ namespace SOSDatabaseMigration
                     // Reached when the prefixes differ. An unrecognized file has LVersion
                     // "Invalid", which gives "Inv" and so never equals a SOSHOME name from
                     // FindInstalledSOS.
-                    rtbOut.Clear();
+                    rtbOut.Invoke(new Action(rtbOut.Clear));
                     bMigrate.Enabled = false;
                     rtbOut.AppendText("Sorry you can not Migrate the selected MDF or BAK file with the current SOS database you have selected, Try different database or file to migrate with!\n\r", Color.Red, 12);
                 }
             }
             else
             {
-                rtbOut.Clear();
+                rtbOut.Invoke(new Action(rtbOut.Clear));
                 rtbOut.AppendText("No SOS database found to migrate to!" + "\r\n", Color.Red, 12);
                 bMigrate.Enabled = false;
             }
