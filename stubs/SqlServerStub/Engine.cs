@@ -247,9 +247,7 @@ namespace SqlServerStub
             CheckFolder(log);
             if (existing != null)
             {
-                Master("DELETE FROM databases WHERE name = @p0", name);
-                File.Delete(existing[1]);
-                File.Delete(existing[2]);
+                Remove(existing);
                 name = existing[0];
             }
             File.Copy(bak, data, true);
@@ -306,10 +304,16 @@ namespace SqlServerStub
             {
                 throw new SqlServerError(3701, 11, "Cannot drop the database '" + m.Groups[1].Value + "', because it does not exist or you do not have permission.");
             }
+            Remove(db);
+            return new Result();
+        }
+
+        //takes a catalog row out of the catalog and deletes its data and log files
+        private void Remove(string[] db)
+        {
             Master("DELETE FROM databases WHERE name = @p0", db[0]);
             File.Delete(db[1]);
             File.Delete(db[2]);
-            return new Result();
         }
 
         private Result IfExists(Session session, Match m, Dictionary<string, string> parameters)
@@ -319,6 +323,11 @@ namespace SqlServerStub
                 return Execute(session, m.Groups[2].Value, parameters);
             }
             return new Result();
+        }
+
+        private bool LoginExists(string login)
+        {
+            return Master("SELECT name FROM syslogins WHERE name = @p0", login).Rows.Count > 0;
         }
 
         private Result DropLogin(Session session, Match m, Dictionary<string, string> parameters)
@@ -334,7 +343,7 @@ namespace SqlServerStub
         private Result CreateLogin(Session session, Match m, Dictionary<string, string> parameters)
         {
             string login = m.Groups[1].Value;
-            if (Master("SELECT name FROM syslogins WHERE name = @p0", login).Rows.Count > 0)
+            if (LoginExists(login))
             {
                 throw new SqlServerError(15025, 16, "The server principal '" + login + "' already exists.");
             }
@@ -378,7 +387,7 @@ namespace SqlServerStub
         {
             string user = m.Groups[1].Value;
             string login = m.Groups[2].Value;
-            if (Master("SELECT name FROM syslogins WHERE name = @p0", login).Rows.Count == 0)
+            if (!LoginExists(login))
             {
                 throw new SqlServerError(15007, 16, "'" + login + "' is not a valid login or you do not have permission.");
             }
@@ -407,7 +416,7 @@ namespace SqlServerStub
         {
             string user = Value(m.Groups[1], parameters);
             string login = Value(m.Groups[2], parameters);
-            if (Master("SELECT name FROM syslogins WHERE name = @p0", login).Rows.Count == 0)
+            if (!LoginExists(login))
             {
                 throw new SqlServerError(15291, 16, "Terminating this procedure. The Login name '" + login + "' is absent or invalid.");
             }
