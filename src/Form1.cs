@@ -79,7 +79,7 @@ namespace SOSDatabaseMigration
             {
                 case 0:
                 {
-                    disable();
+                    Invoke(new Action(disable));
                     rtbOut.AppendText("Loading... Please wait...\n\r", Color.Black, 16);
                     int count = 0;
                     try
@@ -132,7 +132,7 @@ namespace SOSDatabaseMigration
                                                             // keeps dropdown index and SOSDataInfo row equal.
                                                             if (FindInstalledSOS(instance ?? "", databaseName ?? "", count))
                                                             {
-                                                                ddSOSDB.Items.Add(SOSDataInfo[count, 3]);
+                                                                Invoke(new Action(() => ddSOSDB.Items.Add(SOSDataInfo[count, 3])));
                                                                 count++;
                                                             }
                                                         }
@@ -155,9 +155,9 @@ namespace SOSDatabaseMigration
                             // Setting SelectedIndex raises ddSOSDB_SelectedIndexChanged, which
                             // also runs the process check, sets LDB and writes to rtbOut. That
                             // text is cleared just below.
-                            ddSOSDB.SelectedIndex = 0;
+                            Invoke(new Action(() => ddSOSDB.SelectedIndex = 0));
                             //after the dropdown was populated and the first database selected the default it to LDB text
-                            LDB.Text = SOSDataInfo[0, 1];
+                            Invoke(new Action(() => LDB.Text = SOSDataInfo[0, 1]));
                         }
 
                         //adding in after db dropdown selected default
@@ -221,7 +221,7 @@ namespace SOSDatabaseMigration
             {
                 if (ProgramProcessCheck.Contains(clsProcess.ProcessName))
                 {
-                    DialogResult result1 = MessageBox.Show(clsProcess.ProcessName + " application will be closed to continue y/n ?", "Program needs to be closed", MessageBoxButtons.YesNo);
+                    DialogResult result1 = (DialogResult)Invoke(new Func<DialogResult>(() => MessageBox.Show(clsProcess.ProcessName + " application will be closed to continue y/n ?", "Program needs to be closed", MessageBoxButtons.YesNo)));
                     if (result1 == DialogResult.Yes)
                     {
                         clsProcess.Kill();
@@ -507,7 +507,7 @@ namespace SOSDatabaseMigration
                 sqlConn.Close();
                 // A finished run leaves Migrate disabled. A new migration needs another file or
                 // database selection, which loads the file again.
-                bMigrate.Enabled = false;
+                Invoke(new Action(() => bMigrate.Enabled = false));
                 // AppSettings[6] was read before the restore, so this checks the target's own
                 // build, not the file's. The padding is part of the value, as in SOSyear.
                 if (AppSettings[6] == "4.1.0.31            ")
@@ -924,7 +924,7 @@ namespace SOSDatabaseMigration
                                     rtbOut.AppendText("You might be selecting a too new of Backup file for the current Database or this file is damaged?!?!\r\n", Color.Orange, 14);
                                     rtbOut.AppendText("Try selecting a new Backup or MDF file, please.\r\n", Color.Black, 14);
                                     sqlConn.Close();
-                                    bMigrate.Enabled = false;
+                                    Invoke(new Action(() => bMigrate.Enabled = false));
                                     return;
                                 }
                             }
@@ -970,7 +970,7 @@ namespace SOSDatabaseMigration
                                             rtbOut.Invoke(new Action(rtbOut.Clear));
                                             rtbOut.AppendText("Current MDF file you selected is too new for the Database you have selected, please try a different file or Database." + "\r\n", Color.Red, 12);
                                             sqlConn.Close();
-                                            bMigrate.Enabled = false;
+                                            Invoke(new Action(() => bMigrate.Enabled = false));
                                             return;
                                         }
                                         rtbOut.AppendText("The LDF file was not found or not working, so trying to attach MDF single file." + "\r\n", Color.Orange, 12);
@@ -992,7 +992,7 @@ namespace SOSDatabaseMigration
                             {
                                 rtbOut.AppendText("Error attaching the MDF file: " + ex + "\r\n", Color.Red, 12);
                                 sqlConn.Close();
-                                bMigrate.Enabled = false;
+                                Invoke(new Action(() => bMigrate.Enabled = false));
                                 return;
                             }
                             if (FlagRestore == true)
@@ -1010,14 +1010,14 @@ namespace SOSDatabaseMigration
                                 // The file's db_version becomes a year name such as SOSHOME2011.
                                 // That name drives the checks below and the script range in
                                 // bgwMigrate_DoWork.
-                                LVersion.Text = SOSyear(sqlCmd.ExecuteScalar() + "");
+                                Invoke(new Action<string>(version => LVersion.Text = version), SOSyear(sqlCmd.ExecuteScalar() + ""));
                                 if (LVersion.Text != "Invalid")
                                 {
-                                    LVersion.ForeColor = Color.LimeGreen;
+                                    Invoke(new Action(() => LVersion.ForeColor = Color.LimeGreen));
                                 }
                                 else
                                 {
-                                    LVersion.ForeColor = Color.Red;
+                                    Invoke(new Action(() => LVersion.ForeColor = Color.Red));
                                 }
                             }
                             catch (Exception ex)
@@ -1025,7 +1025,7 @@ namespace SOSDatabaseMigration
                                 rtbOut.Invoke(new Action(rtbOut.Clear));
                                 rtbOut.AppendText("Error accessing the BAK or MDF file's information: " + ex + "\r\n", Color.Red, 12);
                                 sqlConn.Close();
-                                bMigrate.Enabled = false;
+                                Invoke(new Action(() => bMigrate.Enabled = false));
                                 return;
                             }
                         }
@@ -1038,7 +1038,7 @@ namespace SOSDatabaseMigration
                 catch (Exception ex)
                 {
                     rtbOut.Invoke(new Action(rtbOut.Clear));
-                    bMigrate.Enabled = false;
+                    Invoke(new Action(() => bMigrate.Enabled = false));
                     rtbOut.AppendText("Error happened in the Restore Action Fucntion: " + ex + "\r\n", Color.Red, 12);
                     return;
                 }
@@ -1052,7 +1052,7 @@ namespace SOSDatabaseMigration
                         // scripts. The outer test cuts the last four characters, the year, from
                         // each name, so it compares only the prefix: SOSHOME2009 and SOSHOME2012
                         // both give SOSHOME.
-                        bMigrate.Enabled = true;
+                        Invoke(new Action(() => bMigrate.Enabled = true));
                         rtbOut.AppendText("You will be migrating ", Color.Black, 12);
                         rtbOut.AppendText(LVersion.Text, Color.Brown, 12);
                         rtbOut.AppendText(" to the selected database of ", Color.Black, 12);
@@ -1061,7 +1061,7 @@ namespace SOSDatabaseMigration
                     else
                     {
                         rtbOut.Invoke(new Action(rtbOut.Clear));
-                        bMigrate.Enabled = false;
+                        Invoke(new Action(() => bMigrate.Enabled = false));
                         rtbOut.AppendText("Sorry you can not Migrate a newer version of SOS MDF or BAK file with the current SOS database you have selected, Try different database or file to migrate with!\n\r", Color.Red, 12);
                     }
                 }
@@ -1071,7 +1071,7 @@ namespace SOSDatabaseMigration
                     // "Invalid", which gives "Inv" and so never equals a SOSHOME name from
                     // FindInstalledSOS.
                     rtbOut.Invoke(new Action(rtbOut.Clear));
-                    bMigrate.Enabled = false;
+                    Invoke(new Action(() => bMigrate.Enabled = false));
                     rtbOut.AppendText("Sorry you can not Migrate the selected MDF or BAK file with the current SOS database you have selected, Try different database or file to migrate with!\n\r", Color.Red, 12);
                 }
             }
@@ -1079,7 +1079,7 @@ namespace SOSDatabaseMigration
             {
                 rtbOut.Invoke(new Action(rtbOut.Clear));
                 rtbOut.AppendText("No SOS database found to migrate to!" + "\r\n", Color.Red, 12);
-                bMigrate.Enabled = false;
+                Invoke(new Action(() => bMigrate.Enabled = false));
             }
         }
         //Makes sure that when someone selects a new Database to restore
@@ -1110,7 +1110,15 @@ namespace SOSDatabaseMigration
                         {
                             Directory.Delete(SOSDataInfo[rememberOld, 2] + @"data\temp", true);
                         }
-                        LVersion.Text = "";
+                        // The load worker calls this too. On the form's own thread, as at exit, no window may be left to invoke on.
+                        if (InvokeRequired)
+                        {
+                            Invoke(new Action(() => LVersion.Text = ""));
+                        }
+                        else
+                        {
+                            LVersion.Text = "";
+                        }
                     }
                     catch (Exception ex)
                     {

@@ -20,6 +20,7 @@ namespace SOSDatabaseMigration.Tests
         public Form1 Form;
         private readonly Dictionary<string, string> passwords = new Dictionary<string, string>();
         private Server server;
+        private string changedOffFormThread;
 
         static Machine()
         {
@@ -92,6 +93,13 @@ namespace SOSDatabaseMigration.Tests
         public Form1 Open()
         {
             Form = new Form1();
+            // The workers change these controls; each change must reach them on the form's own thread.
+            int formThread = Thread.CurrentThread.ManagedThreadId;
+            EventHandler changed = (sender, e) => { if (Thread.CurrentThread.ManagedThreadId != formThread) changedOffFormThread = ((Control)sender).Name; };
+            Get<Button>("bMigrate").EnabledChanged += changed;
+            Get<Label>("LVersion").TextChanged += changed;
+            Get<Label>("LDB").TextChanged += changed;
+            Get<ComboBox>("ddSOSDB").SelectedIndexChanged += changed;
             Form.Show();
             WaitIdle();
             return Form;
@@ -136,6 +144,7 @@ namespace SOSDatabaseMigration.Tests
                 Thread.Sleep(20);
             }
             while (!Get<Button>("bBrowse").Enabled && DateTime.Now < end);
+            Xunit.Assert.Null(changedOffFormThread);
         }
 
         public void Dispose()
