@@ -333,7 +333,11 @@ namespace SOSDatabaseMigration
                             if (i == 2009 && YearDB >= 2011)
                             {
                                 rtbOut.AppendText("migrating 2009 to 2011...\r\n", Color.Black, 12);
-                                MigrateMaker(DBYear + "200911");
+                                if (!MigrateMaker(DBYear + "200911"))
+                                {
+                                    sqlConn.Close();
+                                    return;
+                                }
                                 // Set to 2010 so the increment continues at 2011 and the 2010
                                 // script is not run.
                                 i = 2010;
@@ -341,7 +345,11 @@ namespace SOSDatabaseMigration
                             else if (i >= 2008)
                             {
                                 rtbOut.AppendText("migrating " + i + " to " + (i + 1) + "...\r\n", Color.Black, 12);
-                                MigrateMaker(DBYear + i);
+                                if (!MigrateMaker(DBYear + i))
+                                {
+                                    sqlConn.Close();
+                                    return;
+                                }
                                 //2009 to 2010 does not move the migrated data afterwards
                                 if (i == 2009 && YearDB == 2010)
                                 {
@@ -353,7 +361,11 @@ namespace SOSDatabaseMigration
                             else if (i < 2008)
                             {
                                 rtbOut.AppendText("migrating " + i + " to 2008...\r\n", Color.Black, 12);
-                                MigrateMaker(DBYear + i);
+                                if (!MigrateMaker(DBYear + i))
+                                {
+                                    sqlConn.Close();
+                                    return;
+                                }
                                 // Set to 2007 so the increment continues at 2008 after the single
                                 // pre-2008 script.
                                 i = 2007;
@@ -428,7 +440,11 @@ namespace SOSDatabaseMigration
                             if ((sqlCmd.ExecuteScalar() + "") == "4.1.0.31            ")
                             {
                                 rtbOut.AppendText("migrating 2009 b31 to 2009 b36...\r\n", Color.Black, 12);
-                                MigrateMaker("H" + "20093136");
+                                if (!MigrateMaker("H" + "20093136"))
+                                {
+                                    sqlConn.Close();
+                                    return;
+                                }
                                 rtbOut.AppendText("Successful!\r\n\n", Color.LimeGreen, 12);
                             }
                         }
@@ -524,19 +540,18 @@ namespace SOSDatabaseMigration
 
         //function to write an embedded SQL migration script out to the SOS data location and then use osql to actually run it
         //because the script contains 'GO' which is a SQL command line thing and not supported by the C# SqlCommand object
-        private void MigrateMaker(string SOSVersion)
+        private bool MigrateMaker(string SOSVersion)
         {
             // Scripts are embedded resources named SOSDatabaseMigration.<prefix><year>.sql, e.g.
             // H2011 gives SOSDatabaseMigration.H2011.sql. Each is written to <install
-            // dir>data\migrate.sql and run by osql as sa. Errors in both steps are caught and
-            // logged here, not passed to the caller.
+            // dir>data\migrate.sql and run by osql as sa. Errors in both steps, and script errors
+            // osql reports, are logged here and return false, so the caller stops before sos20xx
+            // is restored over the target.
             string VName = SOSVersion;
             try
             {
                 using (Stream source = Assembly.GetExecutingAssembly().GetManifestResourceStream("SOSDatabaseMigration." + VName + ".sql"))
                 {
-                    // A missing resource writes nothing, yet osql is still started below with the
-                    // same path.
                     if (source != null)
                     {
                         // File.OpenWrite does not truncate an existing file, so a short script
@@ -547,11 +562,17 @@ namespace SOSDatabaseMigration
                             source.CopyTo(destination);
                         }
                     }
+                    else
+                    {
+                        rtbOut.AppendText("SQL migration script " + VName + " is missing\r\n", Color.Red, 12);
+                        return false;
+                    }
                 }
             }
             catch (Exception ex)
             {
                 rtbOut.AppendText("error making and running SQL migration script: " + ex + "\r\n", Color.Red, 12);
+                return false;
             }
 
             try
@@ -582,10 +603,12 @@ namespace SOSDatabaseMigration
                 {
                     File.Delete(SOSDataInfo[ddSOSDB.SelectedIndex, 2] + @"data\migrate.sql");
                 }
+                return output == "";
             }
             catch (Exception ex)
             {
                 rtbOut.AppendText("error running the osql command to migrate data :" + ex + "\r\n", Color.Red, 12);
+                return false;
             }
         }
 

@@ -185,6 +185,32 @@ namespace SOSDatabaseMigration.Tests
         }
 
         [Fact]
+        public void AScriptThatCannotRunLeavesTheTargetAsItWas()
+        {
+            using (var m = new Machine())
+            {
+                m.OpenOnTarget2012();
+                m.Load(m.File("SOSHOME2011.bak", "6.1.0.17"));
+                // A machine without osql: it is neither on PATH nor in the current folder.
+                string path = Environment.GetEnvironmentVariable("PATH"), folder = Environment.CurrentDirectory;
+                Environment.SetEnvironmentVariable("PATH", path.Replace(AppDomain.CurrentDomain.BaseDirectory + ":", ""));
+                Environment.CurrentDirectory = m.Root;
+                try
+                {
+                    m.Migrate();
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("PATH", path);
+                    Environment.CurrentDirectory = folder;
+                }
+                Assert.Contains("error running the osql command", m.Output);
+                Assert.DoesNotContain("Successful!", m.Output);
+                Assert.Equal("", m.Query("SOSHOME309", "SELECT app_version FROM SOSHOME2012..application_settings").Single()[0]);
+            }
+        }
+
+        [Fact]
         public void SameYearRestoresWithoutScripts()
         {
             using (var m = new Machine())
