@@ -786,9 +786,10 @@ namespace SOSDatabaseMigration
         private void bBrowse_Click(object sender, EventArgs e)
         {
             // If the dialog changes the path, TextChanged sets progressbar and may start a worker
-            // run. The controls are then left for that run's completion to enable, and the flag is
-            // reset for the next click.
+            // run. The controls are then left for that run's completion to enable. The flag is
+            // cleared first, since typing in the path box sets it too.
             disable();
+            progressbar = false;
             using (FileDialog ofd = new OpenFileDialog())
             {
                 ofd.Title = "Select a SOS backup or SQL MDF file";

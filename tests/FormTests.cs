@@ -107,6 +107,8 @@ namespace SOSDatabaseMigration.Tests
                 m.Load(m.Root + "missing.bak");
                 Assert.Equal("The file path you typed or browsed to does not exist", m.Output.Trim());
                 Assert.False(m.Get<Button>("bMigrate").Enabled);
+                m.BrowseAndCancel();
+                Assert.True(m.Get<TextBox>("textBakMdf").Enabled);
                 m.Load(m.File("SOSHOME2013.bak", "8.1.14.0"));
                 Assert.StartsWith("Sorry you can not Migrate a newer version", m.Output);
                 Assert.False(m.Get<Button>("bMigrate").Enabled);

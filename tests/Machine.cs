@@ -134,6 +134,24 @@ namespace SOSDatabaseMigration.Tests
             WaitIdle();
         }
 
+        //clicks Browse and cancels the file dialog it opens
+        public void BrowseAndCancel()
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (sender, e) =>
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != Form);
+                if (dialog != null)
+                {
+                    timer.Stop();
+                    dialog.Close();
+                }
+            };
+            timer.Start();
+            Get<Button>("bBrowse").PerformClick();
+            timer.Dispose();
+        }
+
         //the workers disable Browse while they run and enable it when they end
         public void WaitIdle()
         {
