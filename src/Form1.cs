@@ -889,7 +889,7 @@ namespace SOSDatabaseMigration
             }
             else
             {
-                if (LVersion.Text != "invlaid" || LVersion.Text != "")
+                if (LVersion.Text != "invlaid" && LVersion.Text != "")
                 {
                     DropSOS20XX();
                 }
