@@ -842,6 +842,7 @@ namespace SOSDatabaseMigration
                         else
                         {
                             this.Close();
+                            return;
                         }
                     }
                 }
