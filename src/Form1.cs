@@ -630,21 +630,23 @@ namespace SOSDatabaseMigration
                 // equals name exactly, or "" if none does. A subkey without DisplayName or
                 // InstallLocation raises a NullReferenceException, which is skipped without a
                 // message.
-                RegistryKey regKey = parentKey.OpenSubKey(nameList[i]);
-                try
+                using (RegistryKey regKey = parentKey.OpenSubKey(nameList[i]))
                 {
-                    if (regKey.GetValue("DisplayName").ToString() == name)
+                    try
                     {
-                        return regKey.GetValue("InstallLocation").ToString();
+                        if (regKey.GetValue("DisplayName").ToString() == name)
+                        {
+                            return regKey.GetValue("InstallLocation").ToString();
+                        }
                     }
-                }
-                catch (Exception ex)
-                {
-                    //do nothing keep going we reach an nishtz value and it really does nothing bad
-                    //the object contains an empty value because it's one of the nishtz values and we don't need that thank you
-                    if (!ex.Message.Contains("Object reference not set to an instance of an object"))
+                    catch (Exception ex)
                     {
-                        rtbOut.AppendText("Error finding the registry key information: " + ex + "\r\n", Color.Red, 12);
+                        //do nothing keep going we reach an nishtz value and it really does nothing bad
+                        //the object contains an empty value because it's one of the nishtz values and we don't need that thank you
+                        if (!ex.Message.Contains("Object reference not set to an instance of an object"))
+                        {
+                            rtbOut.AppendText("Error finding the registry key information: " + ex + "\r\n", Color.Red, 12);
+                        }
                     }
                 }
             }
