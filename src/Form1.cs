@@ -825,7 +825,7 @@ namespace SOSDatabaseMigration
         {
             // A new target needs sos20xx loaded under its own instance and directory. So when a
             // usable file is already chosen, the load runs again.
-            rtbOut.Invoke(new Action(rtbOut.Clear));
+            rtbOut.Clear();
             bMigrate.Enabled = false;
             if (ddSOSDB.SelectedItem != null)
             {
