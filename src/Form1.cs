@@ -22,7 +22,7 @@ namespace SOSDatabaseMigration
         /// the chosen file. Only the load path sets it and nothing sets it back to 0, so every
         /// later run of that worker reloads the file.
         /// </summary>
-        private int control;
+        private int databasesWorkerMode;
         /// <summary>
         /// Row of SOSDataInfo under which sos20xx was last created. It starts at 0.
         /// </summary>
@@ -52,8 +52,8 @@ namespace SOSDatabaseMigration
             //bgwSQLDataBases will be a thread that finds the installed SOS databases in the background
             bgwSQLDataBases.DoWork += new DoWorkEventHandler(bgwSQLDataBases_DoWork);
             bgwSQLDataBases.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bgwSQLDataBases_RunWorkerCompleted);
-            // control is still 0, so this run only scans. The designer starts the controls
-            // disabled, and this run's completion enables them.
+            // databasesWorkerMode is still 0, so this run only scans. The designer starts the
+            // controls disabled, and this run's completion enables them.
             bgwSQLDataBases.RunWorkerAsync(); //will run the Thread in the background
 
             //bgwMigrate will be an thread that will do the migration in the background
@@ -70,12 +70,12 @@ namespace SOSDatabaseMigration
         //The background thread of the program where installed SOS databases are found to compare again later
         private void bgwSQLDataBases_DoWork(object sender, DoWorkEventArgs e)
         {
-            // Runs the scan when control is 0 and the drop-and-load when it is 1.
+            // Runs the scan when databasesWorkerMode is 0 and the drop-and-load when it is 1.
             string databaseName;
             string password;
             // System databases and MMUPDATE0 are skipped before the name lookup.
             string[] SQLDBExceptions = new string[5] { "master", "tempdb", "model", "msdb", "MMUPDATE0" };
-            switch (control)
+            switch (databasesWorkerMode)
             {
                 case 0:
                 {
@@ -857,7 +857,7 @@ namespace SOSDatabaseMigration
                     disable();
                     rtbOut.Clear();
                     // 1 makes the worker drop the old sos20xx and load the file for this target.
-                    control = 1;
+                    databasesWorkerMode = 1;
                     bgwSQLDataBases.RunWorkerAsync();
                 }
             }
@@ -880,7 +880,7 @@ namespace SOSDatabaseMigration
                     //This will drop the sos20xx database that was previously used to migrate to before attaching new file if was previous used
                     disable();
                     rtbOut.Clear();
-                    control = 1;
+                    databasesWorkerMode = 1;
                     bgwSQLDataBases.RunWorkerAsync();
                 }
                 else
