@@ -32,7 +32,7 @@ namespace SOSDatabaseMigration
         /// changed the path, and with it possibly started a worker run whose completion enables the
         /// controls.
         /// </summary>
-        private Boolean progressbar;
+        private Boolean pathChanged;
         private Boolean Is64Bit = Environment.Is64BitOperatingSystem;
         /// <summary>
         /// One row per listed database. A row's index equals its position in ddSOSDB, because the
@@ -787,11 +787,11 @@ namespace SOSDatabaseMigration
         //when bBrowse is clicked to open a file dialog to find a Backup or MDF to migrate
         private void bBrowse_Click(object sender, EventArgs e)
         {
-            // If the dialog changes the path, TextChanged sets progressbar and may start a worker
+            // If the dialog changes the path, TextChanged sets pathChanged and may start a worker
             // run. The controls are then left for that run's completion to enable. The flag is
             // cleared first, since typing in the path box sets it too.
             disable();
-            progressbar = false;
+            pathChanged = false;
             using (FileDialog ofd = new OpenFileDialog())
             {
                 ofd.Title = "Select a SOS backup or SQL MDF file";
@@ -801,13 +801,13 @@ namespace SOSDatabaseMigration
                     textBakMdf.Text = ofd.FileName ?? "";
                 }
             }
-            if (progressbar == false)
+            if (pathChanged == false)
             {
                 enable();
             }
             else
             {
-                progressbar = false;
+                pathChanged = false;
             }
         }
 
@@ -872,7 +872,7 @@ namespace SOSDatabaseMigration
         {
             // Runs on every edit, so a typed path is checked at each keystroke. Only text ending
             // in .bak or .mdf that names an existing file starts the load.
-            progressbar = true;
+            pathChanged = true;
             if (textBakMdf.Text.EndsWith(".bak", StringComparison.OrdinalIgnoreCase) || textBakMdf.Text.EndsWith(".mdf", StringComparison.OrdinalIgnoreCase))
             {
                 if (File.Exists(textBakMdf.Text))
