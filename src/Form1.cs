@@ -306,12 +306,12 @@ namespace SOSDatabaseMigration
                     rtbOut.AppendText(" " + ddSOSDB.SelectedItem + "\r\n", Color.Blue, 12);
 
                     //take off the last 4 chars of the database name e.g. SOSHOME2009 -> SOSHOME
-                    string DBYear = LDB.Text.Remove(LDB.Text.Length - 4, 4);
+                    string scriptPrefix = LDB.Text.Remove(LDB.Text.Length - 4, 4);
                     // "H" or "S" is the script prefix, so year 2010 gives resource
                     // SOSDatabaseMigration.H2010.sql.
-                    if (DBYear == "SOSHOME")
-                    { DBYear = "H"; }
-                    else { DBYear = "S"; }
+                    if (scriptPrefix == "SOSHOME")
+                    { scriptPrefix = "H"; }
+                    else { scriptPrefix = "S"; }
 
                     //This is to get the Current DB's Year version
                     int YearDB = Convert.ToInt32(Regex.Match(LDB.Text, @"\d+").Value);
@@ -333,7 +333,7 @@ namespace SOSDatabaseMigration
                             if (i == 2009 && YearDB >= 2011)
                             {
                                 rtbOut.AppendText("migrating 2009 to 2011...\r\n", Color.Black, 12);
-                                if (!MigrateMaker(DBYear + "200911"))
+                                if (!MigrateMaker(scriptPrefix + "200911"))
                                 {
                                     sqlConn.Close();
                                     return;
@@ -345,7 +345,7 @@ namespace SOSDatabaseMigration
                             else if (i >= 2008)
                             {
                                 rtbOut.AppendText("migrating " + i + " to " + (i + 1) + "...\r\n", Color.Black, 12);
-                                if (!MigrateMaker(DBYear + i))
+                                if (!MigrateMaker(scriptPrefix + i))
                                 {
                                     sqlConn.Close();
                                     return;
@@ -361,7 +361,7 @@ namespace SOSDatabaseMigration
                             else if (i < 2008)
                             {
                                 rtbOut.AppendText("migrating " + i + " to 2008...\r\n", Color.Black, 12);
-                                if (!MigrateMaker(DBYear + i))
+                                if (!MigrateMaker(scriptPrefix + i))
                                 {
                                     sqlConn.Close();
                                     return;
