@@ -547,10 +547,9 @@ namespace SOSDatabaseMigration
             // dir>data\migrate.sql and run by osql as sa. Errors in both steps, and script errors
             // osql reports, are logged here and return false, so the caller stops before sos20xx
             // is restored over the target.
-            string VName = SOSVersion;
             try
             {
-                using (Stream source = Assembly.GetExecutingAssembly().GetManifestResourceStream("SOSDatabaseMigration." + VName + ".sql"))
+                using (Stream source = Assembly.GetExecutingAssembly().GetManifestResourceStream("SOSDatabaseMigration." + SOSVersion + ".sql"))
                 {
                     if (source != null)
                     {
@@ -564,7 +563,7 @@ namespace SOSDatabaseMigration
                     }
                     else
                     {
-                        rtbOut.AppendText("SQL migration script " + VName + " is missing\r\n", Color.Red, 12);
+                        rtbOut.AppendText("SQL migration script " + SOSVersion + " is missing\r\n", Color.Red, 12);
                         return false;
                     }
                 }
