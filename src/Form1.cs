@@ -282,7 +282,7 @@ namespace SOSDatabaseMigration
                         {
                             while (reader.Read())
                             {
-                                for (int i = 0; i < 7; i++)
+                                for (int i = 0; i < AppSettings.Length; i++)
                                 {
                                     AppSettings[i] = reader[i] + "";
                                 }
