@@ -130,7 +130,7 @@ namespace SOSDatabaseMigration
                                                             databaseName = databaseName.ToUpper();
                                                             // count advances only when a row was filled, which
                                                             // keeps dropdown index and SOSDataInfo row equal.
-                                                            if (FindInstalledSOS(instance ?? "", databaseName ?? "", count))
+                                                            if (FindInstalledSOS(instance, databaseName, count))
                                                             {
                                                                 Invoke(new Action(() => ddSOSDB.Items.Add(SOSDataInfo[count, 3])));
                                                                 count++;
@@ -797,7 +797,7 @@ namespace SOSDatabaseMigration
                 ofd.Filter = "Bak or SQL Files (*.bak;*.mdf)|*.bak;*.mdf";
                 if (DialogResult.OK == ofd.ShowDialog())
                 {
-                    textBakMdf.Text = ofd.FileName ?? "";
+                    textBakMdf.Text = ofd.FileName;
                 }
             }
             if (pathChanged == false)
