@@ -677,7 +677,7 @@ namespace SOSDatabaseMigration
                 UnInstallKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
             }
 
-            RegistryKey SOFTWAREKey = Registry.LocalMachine.OpenSubKey(UnInstallKey);
+            RegistryKey UnInstallRegistryKey = Registry.LocalMachine.OpenSubKey(UnInstallKey);
             switch (InstanceName)
             {
                 case "SOSHOME80":
@@ -745,7 +745,7 @@ namespace SOSDatabaseMigration
                 default:
                     return false;
             }
-            DirectoryPath = FindByDisplayName(SOFTWAREKey, SOSAppName);
+            DirectoryPath = FindByDisplayName(UnInstallRegistryKey, SOSAppName);
             if (DirectoryPath != "")
             {
                 try
